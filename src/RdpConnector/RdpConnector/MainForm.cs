@@ -280,7 +280,7 @@ public sealed class MainForm : Form
         SuspendLayout();
         layout.SuspendLayout();
         resultsExpanded = visible;
-        var height = (int)Math.Round(110 * DeviceDpi / 96.0);
+        var height = (int)Math.Round(110 * CurrentAutoScaleDimensions.Height / 96.0);
         layout.RowStyles[6].Height = visible ? height : 0;
         results.Visible = visible;
         ClientSize = new(ClientSize.Width, ClientSize.Height + (visible ? height : -height));

@@ -42,7 +42,7 @@ public static class ConnectionStore
             try
             {
                 var s = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(legacyPath))!;
-                var item = Validate(new(Guid.NewGuid().ToString("N"), "上次连接", s["address"], int.Parse(s["port"]), s["username"]));
+                var item = Validate(new(Guid.NewGuid().ToString("N"), "上次连接", s["Address"], int.Parse(s["Port"]), s["Username"]));
                 var book = new ConnectionBook(new() { item }, item.Id);
                 Save(path, book);
                 return book;
@@ -54,11 +54,14 @@ public static class ConnectionStore
     public static void Save(string path, ConnectionBook book)
     {
         book = Normalize(book);
+        WriteAtomic(path, ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(book), Entropy, DataProtectionScope.CurrentUser));
+    }
+    internal static void WriteAtomic(string path, byte[] data)
+    {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
-            var data = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(book), Entropy, DataProtectionScope.CurrentUser);
             File.WriteAllBytes(tmp, data);
             if (File.Exists(path)) File.Replace(tmp, path, path + ".bak");
             else File.Move(tmp, path);
