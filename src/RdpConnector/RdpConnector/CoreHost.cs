@@ -31,9 +31,8 @@ public sealed class CoreHost : IAsyncDisposable
         try
         {
             var core = new CoreHost();
-            var check = core.Launch("check", file);
+            using var check = core.Launch("check", file);
             await Task.Run(() => check.WaitForExit(), cancellation);
-            check.WaitForExit();
             if (check.ExitCode != 0) throw new InvalidDataException("线路校验未通过：" + core.Output);
         }
         finally { File.Delete(file); }

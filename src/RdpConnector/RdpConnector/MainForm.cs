@@ -464,7 +464,7 @@ public sealed class MainForm : Form
                 MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk) != DialogResult.OK) return;
             await StopSessionAsync();
         }
-        var selected = requested ?? fastest ?? (profile.Nodes.Any(n => n.Name == profile.PreferredNode) ? profile.PreferredNode : profile.Nodes[0].Name);
+        var selected = requested ?? fastest ?? (profile.Nodes.Any(n => n.Name == profile.PreferredNode) ? profile.PreferredNode : profile.Nodes.FirstOrDefault()?.Name);
         if (selected is null)
             throw new InvalidDataException("没有可用线路，请重新测速或检查服务器端口。");
         await SaveSettingsAsync();
