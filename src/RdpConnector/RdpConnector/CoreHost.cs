@@ -30,7 +30,7 @@ public sealed class CoreHost : IAsyncDisposable
         var file = WriteConfig(nodes, nodes[0].Name, null, 0, 0, "");
         try
         {
-            var core = new CoreHost();
+            await using var core = new CoreHost();
             using var check = core.Launch("check", file);
             await Task.Run(() => check.WaitForExit(), cancellation);
             if (check.ExitCode != 0) throw new InvalidDataException("线路校验未通过：" + core.Output);
