@@ -115,7 +115,7 @@ public sealed class CoreHost : IAsyncDisposable
     private Process Launch(string command, string file)
     {
         var info = new ProcessStartInfo(Executable) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        info.AddArgument(command); info.AddArgument("-c"); info.AddArgument(file);
+        info.ArgumentList.Add(command); info.ArgumentList.Add("-c"); info.ArgumentList.Add(file);
         var started = new Process { StartInfo = info };
         DataReceivedEventHandler collect = (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
         started.OutputDataReceived += collect; started.ErrorDataReceived += collect;

@@ -481,10 +481,10 @@ public sealed class MainForm : Form
             var content = "full address:s:" + target.Endpoint + "\r\nusername:s:" + username.Text.Trim() +
                 "\r\nprompt for credentials:i:1\r\nauthentication level:i:2\r\ngatewayusagemethod:i:0\r\nredirectclipboard:i:1" +
                 "\r\nredirectprinters:i:0\r\nredirectcomports:i:0\r\nredirectsmartcards:i:0\r\n";
-            await CompatFile.WriteAllTextAsync(rdpFile, content, Encoding.Unicode, cancellation);
+            await File.WriteAllTextAsync(rdpFile, content, Encoding.Unicode, cancellation);
             var info = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "mstsc.exe"))
             { UseShellExecute = false };
-            info.AddArgument(rdpFile);
+            info.ArgumentList.Add(rdpFile);
             var started = await Task.Run(() => Process.Start(info));
             remote = started ?? throw new IOException("无法启动 Windows 远程桌面。");
             await Task.Run(() => candidate.AttachRemoteAsync(remote, cancellation), cancellation);
@@ -580,7 +580,7 @@ public sealed class MainForm : Form
         using var dialog = new OpenFileDialog { Title = "导入服务商提供的线路更新文件", Filter = "线路更新文件 (*.rdpcfg)|*.rdpcfg", CheckFileExists = true };
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         if (new FileInfo(dialog.FileName).Length > 2 * 1024 * 1024) throw new InvalidDataException("更新文件过大。");
-        var bytes = await CompatFile.ReadAllBytesAsync(dialog.FileName, cancellation);
+        var bytes = await File.ReadAllBytesAsync(dialog.FileName, cancellation);
         var replacement = UpdatePackage.Decode(bytes);
         await Task.Run(() => CoreHost.ValidateProfileAsync(replacement.Nodes, cancellation), cancellation);
         await Task.Run(() => Vault.Save(replacement), cancellation);

@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace RdpConnector;
 public sealed record Node(string Name, string Server, int Port, string Method, string Password);
@@ -56,22 +52,4 @@ public static class Vault
     }
     public static void Save(Profile profile) =>
         ConnectionStore.WriteAtomic(ProfilePath, ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(profile), Entropy, DataProtectionScope.CurrentUser));
-}
-
-public static class CompatFile
-{
-    public static Task WriteAllTextAsync(string path, string text, Encoding encoding, CancellationToken cancellation) =>
-        Task.Run(() => File.WriteAllText(path, text, encoding), cancellation);
-    public static Task<byte[]> ReadAllBytesAsync(string path, CancellationToken cancellation) =>
-        Task.Run(() => File.ReadAllBytes(path), cancellation);
-}
-
-public static class ProcessStartInfoExtensions
-{
-    public static void AddArgument(this ProcessStartInfo info, string argument)
-    {
-        var quoted = argument.Length > 0 && !argument.Any(c => c is ' ' or '\t' or '\n' or '\v' or '"') ? argument
-            : "\"" + Regex.Replace(Regex.Replace(argument, @"(\\*)""", "$1$1\\\""), @"(\\+)$", "$1$1") + "\"";
-        info.Arguments = info.Arguments.Length == 0 ? quoted : info.Arguments + " " + quoted;
-    }
 }

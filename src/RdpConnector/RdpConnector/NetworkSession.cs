@@ -21,7 +21,7 @@ public sealed class NetworkSession : IAsyncDisposable
     {
         pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var info = new ProcessStartInfo(typeof(NetworkSession).Assembly.Location) { UseShellExecute = true, Verb = "runas", ErrorDialogParentHandle = owner };
-        info.AddArgument("--helper"); info.AddArgument(pipeName);
+        info.ArgumentList.Add("--helper"); info.ArgumentList.Add(pipeName);
         helper = Process.Start(info) ?? throw new IOException("无法启动网络助手。");
         await WhileHelperRunsAsync(pipe.WaitForConnectionAsync(cancellation), TimeSpan.FromMinutes(2), cancellation);
         reader = new StreamReader(pipe);
