@@ -389,7 +389,7 @@ public sealed class MainForm : Form
         }
         IProgress<string> progress = new Progress<string>(SetStatus);
         var current = profile;
-        Profile? replacement = await Task.Run(() => SubscriptionService.TryUpdateAsync(current, text => progress.Report(text), cancellation), cancellation);
+        Profile? replacement = await Task.Run(() => SubscriptionService.TryUpdateAsync(current, progress.Report, cancellation), cancellation);
         if (replacement == null) return;
         await Task.Run(() => Vault.Save(replacement), cancellation);
         profile = replacement;
@@ -554,8 +554,7 @@ public sealed class MainForm : Form
         monitoring = true;
         try
         {
-            var activeSession = active;
-            var reply = await Task.Run(() => activeSession.StatusAsync(CancellationToken.None));
+            var reply = await Task.Run(() => active.StatusAsync(CancellationToken.None));
             if (!reply.Ok)
             {
                 await StopSessionAsync();
