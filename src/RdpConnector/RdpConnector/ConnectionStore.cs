@@ -41,8 +41,8 @@ public static class ConnectionStore
         {
             try
             {
-                var s = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(legacyPath))!;
-                var item = Validate(new(Guid.NewGuid().ToString("N"), "上次连接", s["Address"], int.Parse(s["Port"]), s["Username"]));
+                var settings = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(legacyPath))!;
+                var item = Validate(new(Guid.NewGuid().ToString("N"), "上次连接", settings["Address"], int.Parse(settings["Port"]), settings["Username"]));
                 var book = new ConnectionBook(new() { item }, item.Id);
                 Save(path, book);
                 return book;
