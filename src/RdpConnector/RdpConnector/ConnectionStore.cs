@@ -91,7 +91,7 @@ internal sealed class ConnectionNameForm : Form
         FormBorderStyle = FormBorderStyle.FixedDialog; StartPosition = FormStartPosition.CenterParent;
         MaximizeBox = MinimizeBox = false; ShowInTaskbar = false;
         var root = new SmoothTable { Dock = DockStyle.Fill, Padding = new(24, 20, 24, 20), RowCount = 5, ColumnCount = 1 };
-        foreach (int h in new[] { 34, 30, 52, 28, 44 }) root.RowStyles.Add(new(SizeType.Absolute, h));
+        foreach (var height in new[] { 34, 30, 52, 28, 44 }) root.RowStyles.Add(new(SizeType.Absolute, height));
         root.Controls.Add(new Label { Text = "保存这台服务器", Font = new(Font.FontFamily, 16F, FontStyle.Bold), ForeColor = ink, Dock = DockStyle.Fill, Margin = Padding.Empty }, 0, 0);
         root.Controls.Add(new Label { Text = "起个好记的名字，下次直接选择连接。", ForeColor = muted, Font = new(Font.FontFamily, 9F), Dock = DockStyle.Fill, Margin = Padding.Empty }, 0, 1);
         var input = new SmoothPanel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new(12, 10, 12, 8), Margin = new(0, 2, 0, 6) };
