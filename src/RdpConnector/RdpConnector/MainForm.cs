@@ -485,8 +485,7 @@ public sealed class MainForm : Form
             var info = new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "mstsc.exe"))
             { UseShellExecute = false };
             info.ArgumentList.Add(rdpFile);
-            var started = await Task.Run(() => Process.Start(info));
-            remote = started ?? throw new IOException("无法启动 Windows 远程桌面。");
+            remote = await Task.Run(() => Process.Start(info)) ?? throw new IOException("无法启动 Windows 远程桌面。");
             await Task.Run(() => candidate.AttachRemoteAsync(remote, cancellation), cancellation);
             session = candidate;
             profile = profile with { PreferredNode = selected };
